@@ -1,0 +1,15 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace BraraVik.Helper
+{
+    public static class Interop
+    {
+        public const int HWND_BROADCAST = 0xffff;
+        [DllImport("user32")]
+        public static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
+        [DllImport("user32")]
+        public static extern int RegisterWindowMessage(string message);
+        public static readonly int WM_SHOWBRARAVIK = Interop.RegisterWindowMessage("WM_SHOWBRARAVIK");
+    }
+}

@@ -1,0 +1,19 @@
+namespace BraraVikCti
+{
+    using System;
+
+    public class NewCallLogEventArgs : EventArgs
+    {
+        private CallLog _callLog;
+
+        public NewCallLogEventArgs(CallLog callLog)
+        {
+            this._callLog = callLog;
+        }
+
+        public CallLog CallLog
+        {
+            get { return this._callLog; }
+        }
+    }
+}

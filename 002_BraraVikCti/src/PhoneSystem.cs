@@ -1,0 +1,10 @@
+namespace BraraVikCti
+{
+    public class PhoneSystem
+    {
+        public string Name
+        {
+            get; set;
+        }
+    }
+}
