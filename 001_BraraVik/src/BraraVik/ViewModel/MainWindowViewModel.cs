@@ -19,6 +19,7 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using BraraVik._code;
+using BraraVik.WCF;
 using Microsoft.Xrm.Tooling.Connector;
 
 namespace BraraVik.ViewModel
@@ -388,15 +389,16 @@ namespace BraraVik.ViewModel
         {
             Configuration ConfigurationManager = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             string DialNumber = ConfigurationManager.AppSettings.Settings["DialNumberForOutgoingCalls"].Value.ToString();
+            string number = _originalPhoneNumber;
             if (DialNumber != null)
             {
-                _originalPhoneNumber = DialNumber + _originalPhoneNumber;
+                number = DialNumber + number;
             }
             try
             {
                 if (_ctiProvider != null)
                 {
-                    _ctiProvider.MakeCall(_originalPhoneNumber);
+                    _ctiProvider.MakeCall(number);
                 }
             }
             catch (Exception ex)
@@ -411,6 +413,7 @@ namespace BraraVik.ViewModel
                 System.Configuration.Configuration ConfigurationManager = ConfigHelper.GetConfig();
 
                 _braraVikSvc = new BraraVikService();
+                BraraVikService.CtiProvider = _ctiProvider;
                 _braraVikSvc.Uri = "http://localhost:" + FreeTcpPort();
                 ConfigHelper.UpdateConfig(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("URI", _braraVikSvc.Uri) }, ConfigHelper.GetConfig());
                 _braraVikSvc.OpenConnection();
@@ -657,6 +660,7 @@ namespace BraraVik.ViewModel
                 query.Criteria = new FilterExpression(LogicalOperator.Or);
                 query.Criteria.Conditions.Add(new ConditionExpression("pocall_name", ConditionOperator.Equal, "LogIncomingPhoneCall"));
                 query.Criteria.Conditions.Add(new ConditionExpression("pocall_name", ConditionOperator.Equal, "OpenIncomingPhoneCallLog"));
+                query.Criteria.Conditions.Add(new ConditionExpression("pocall_name", ConditionOperator.Equal, "UCIAppID"));
 
                 EntityCollection entityCollection = orgService.RetrieveMultiple(query);
 
