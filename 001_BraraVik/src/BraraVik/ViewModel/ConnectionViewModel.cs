@@ -20,40 +20,22 @@ namespace BraraVik.ViewModel
         public static event ConnectionChangedHandler OnConnectionChanged;
 
         private string _errorMessage = string.Empty;
-        private PhoneSystem _selectedPhoneSystem;
-        private Line _selectedLine;
 
         public ConnectionViewModel(ObservableCollection<Line> availableLines, ObservableCollection<PhoneSystem> phoneSystems)
         {
             AvailableLines = availableLines;
             AvailablePhoneSystems = phoneSystems;
             string phoneSystem = ConfigHelper.GetValue("PhoneSystem", ConfigHelper.GetConfig());
-            _selectedPhoneSystem = phoneSystems.FirstOrDefault(p => p.Name == phoneSystem);
+            SelectedPhoneSystem = phoneSystems.FirstOrDefault(p => p.Name == phoneSystem);
         }
 
         public ObservableCollection<Line> AvailableLines { get; private set; }
 
         public ObservableCollection<PhoneSystem> AvailablePhoneSystems { get; private set; }
 
-        public PhoneSystem SelectedPhoneSystem
-        {
-            get { return _selectedPhoneSystem; }
-            set
-            {
-                _selectedPhoneSystem = value;
-                NotifyPropertyChanged("SelectedPhoneSystem");
-            }
-        }
+        public PhoneSystem SelectedPhoneSystem { get; set; }
 
-        public Line SelectedLine
-        {
-            get { return _selectedLine; }
-            set
-            {
-                _selectedLine = value;
-                NotifyPropertyChanged("SelectedLine");
-            }
-        }
+        public Line SelectedLine { get; set; }
 
         public string ClientId { get; set; }
 
