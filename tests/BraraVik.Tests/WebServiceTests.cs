@@ -2,6 +2,7 @@ using BraraVik.ViewModel;
 using BraraVikTapiAsterisk;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BraraVik.Tests
@@ -9,7 +10,7 @@ namespace BraraVik.Tests
     public class WebServiceTests
     {
         [Fact]
-        public void WebService_AnswersPingAndDialsOnTheProgramsProviderUntilShutDown()
+        public async Task WebService_AnswersPingAndDialsOnTheProgramsProviderUntilShutDown()
         {
             TestConfig.Reset("LogVerbose", "True");
             MainWindowViewModel viewModel = new MainWindowViewModel();
@@ -21,15 +22,15 @@ namespace BraraVik.Tests
 
             using (HttpClient client = new HttpClient())
             {
-                Assert.Equal(HttpStatusCode.OK, client.GetAsync(uri + "/api/BraraVik").Result.StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(uri + "/api/BraraVik")).StatusCode);
 
                 // The answer to MakeCall follows the call log handler, which needs WPF: only the dialling is checked.
-                client.GetAsync(uri + "/api/BraraVik/5551234567/2").Wait();
+                await client.GetAsync(uri + "/api/BraraVik/5551234567/2");
                 Assert.Equal(2, StubCtiProvider.Latest.ActiveLine.Id);
                 Assert.Contains("Dialing 5551234567 on Line 2", viewModel.CallTrace);
 
                 viewModel.ShutdownWCFService();
-                Assert.ThrowsAny<System.Exception>(() => client.GetAsync(uri + "/api/BraraVik").Result);
+                await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.GetAsync(uri + "/api/BraraVik"));
             }
         }
     }
