@@ -15,6 +15,8 @@ namespace BraraVik.Tests
     {
         private static readonly Uri CrmServer = new Uri("https://crm.example.test/");
 
+        private MainWindowViewModel _mainViewModel;
+
         [Fact]
         public void ConnectionViewModel_StoresTheEntriesThenSignsInToAValidConnection()
         {
@@ -55,9 +57,9 @@ namespace BraraVik.Tests
             Guid appId = Guid.NewGuid();
             InMemoryOrganization organization = Connect(Configuration("LogIncomingPhoneCall", "Yes"), Configuration("UCIAppID", appId.ToString()));
 
-            Assert.True(MainViewModel.LogIncomingPhoneCalls);
-            Assert.False(MainViewModel.OpenIncomingPhoneCallLogs);
-            Assert.Equal(appId.ToString(), MainViewModel.UCIAppID);
+            Assert.True(_mainViewModel.LogIncomingPhoneCalls);
+            Assert.False(_mainViewModel.OpenIncomingPhoneCallLogs);
+            Assert.Equal(appId.ToString(), _mainViewModel.UCIAppID);
 
             // The call log handler that follows the Connected state needs WPF, which Mono lacks.
             Record.Exception(() => StubCtiProvider.Latest.Ring("5551234567", "100"));
@@ -71,7 +73,7 @@ namespace BraraVik.Tests
             Assert.True(PhoneCalls(organization).Single().Contains("actualend"));
 
             StubCtiProvider.Latest.HangUp("5559876543");
-            Assert.Contains("Phone number activity with 5559876543 cannot be updated", MainViewModel.CallTrace);
+            Assert.Contains("Phone number activity with 5559876543 cannot be updated", _mainViewModel.CallTrace);
         }
 
         [Fact]
@@ -82,24 +84,22 @@ namespace BraraVik.Tests
             Record.Exception(() => StubCtiProvider.Latest.Ring("5551234567", "100"));
             StubCtiProvider.Latest.HangUp("5551234567");
 
-            Assert.False(MainViewModel.LogIncomingPhoneCalls);
+            Assert.False(_mainViewModel.LogIncomingPhoneCalls);
             Assert.Empty(PhoneCalls(organization));
         }
-
-        private MainWindowViewModel MainViewModel;
 
         private InMemoryOrganization Connect(params Entity[] configuration)
         {
             TestConfig.Reset("LogVerbose", "True");
-            MainViewModel = new MainWindowViewModel();
-            MainViewModel.LoadSettings();
-            MainViewModel.Initialize();
+            _mainViewModel = new MainWindowViewModel();
+            _mainViewModel.LoadSettings();
+            _mainViewModel.Initialize();
             InMemoryOrganization organization = new InMemoryOrganization(CrmServer);
             foreach (Entity entity in configuration)
             {
                 organization.Create(entity);
             }
-            ConnectionViewModel viewModel = new ConnectionViewModel(MainViewModel.AvailableLines, MainViewModel.AvailablePhoneSystems);
+            ConnectionViewModel viewModel = new ConnectionViewModel(_mainViewModel.AvailableLines, _mainViewModel.AvailablePhoneSystems);
             viewModel.CrmSvc = new CrmServiceClient(organization);
             viewModel.Connect(true);
             return organization;
