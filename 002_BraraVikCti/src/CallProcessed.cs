@@ -25,7 +25,7 @@ namespace BraraVikCti
 
         public override string ToString()
         {
-            return String.Format("Id[{0}] - TimeStamp[{1}]", this._id, this._timeStamp.ToString("yyyy.MM.dd hh:mm:ss:ffffff"));
+            return String.Format("Id[{0}] - TimeStamp[{1}]", this._id, this._timeStamp.ToString("yyyy.MM.dd HH:mm:ss:ffffff"));
         }
     }
 }

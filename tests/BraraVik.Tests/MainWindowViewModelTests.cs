@@ -51,14 +51,28 @@ namespace BraraVik.Tests
             Assert.Same(viewModel.AvailableLines[0], LyncProvider.StubCtiProvider.Latest.ActiveLine);
         }
 
-        [Theory]
-        [InlineData("", "5", "CTI Provider initialization failed!")]
-        [InlineData("Tapi Compliant", "abc", "System.FormatException")]
-        public void Initialize_ReportsAFailureInTheTrace(string phoneSystem, string ignoreLength, string expected)
+        [Fact]
+        public void Initialize_ReportsAFailureInTheTrace()
         {
-            MainWindowViewModel viewModel = StartedViewModel("LogVerbose", "True", "PhoneSystem", phoneSystem, "IgnoreCallNumberLengthLessThan", ignoreLength);
+            MainWindowViewModel viewModel = StartedViewModel("LogVerbose", "True", "PhoneSystem", "");
 
-            Assert.Contains(expected, viewModel.CallTrace);
+            Assert.Contains("CTI Provider initialization failed!", viewModel.CallTrace);
+        }
+
+        [Fact]
+        public void Initialize_AnEmptyMinimumLengthIgnoresNoLengthAndKeepsTheOtherRuleAndTheEvents()
+        {
+            MainWindowViewModel viewModel = StartedViewModel("LogVerbose", "True", "IgnoreCallNumberLengthLessThan", "", "IgnoreCallNumberStartsWith", "00");
+            StubCtiProvider provider = StubCtiProvider.Latest;
+
+            Assert.Equal(0, provider.IgnoreCallCallIdLength);
+            provider.Ring("0012345", "100");
+            Assert.Contains("Ignored call from 0012345", viewModel.CallTrace);
+
+            viewModel.IgnoreNumberStartsWith = "11";
+            Assert.True(viewModel.UpdateSettings());
+            Assert.Equal("11", provider.IgnoreCallCallIdStartsWith);
+            Assert.DoesNotContain("Exception", viewModel.CallTrace);
         }
 
         [Fact]

@@ -202,9 +202,10 @@ namespace BraraVik
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();
             string filename = string.Empty;
             // Builds a 14-character stamp: a four-digit year, then month, day, hour, minute and
-            // second, each padded to two digits, so month 3 becomes "03". Each part reads
-            // DateTime.Now separately.
-            filename = System.DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + DateTime.Now.Hour.ToString("00") + DateTime.Now.Minute.ToString("00") + DateTime.Now.Second.ToString("00");
+            // second, each padded to two digits, so month 3 becomes "03". All parts come from one
+            // reading of DateTime.Now.
+            DateTime now = DateTime.Now;
+            filename = now.Year.ToString() + now.Month.ToString("00") + now.Day.ToString("00") + now.Hour.ToString("00") + now.Minute.ToString("00") + now.Second.ToString("00");
             sfd.FileName = "logFile" + filename;
             sfd.DefaultExt = ".text";
             sfd.Filter = "Text documents (.txt)|*.txt";
@@ -226,8 +227,10 @@ namespace BraraVik
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
-            // The TAPI manager is stopped before the application is told to shut down.
+            // The TAPI manager is stopped and the tray icon hidden before the application is told
+            // to shut down.
             _mainViewModel.ShutdownTapiMgr();
+            BraraVikNotifyIcon.Visible = false;
             App.Current.Shutdown();
         }
 

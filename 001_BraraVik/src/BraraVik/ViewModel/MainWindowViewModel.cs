@@ -458,6 +458,7 @@ namespace BraraVik.ViewModel
                         _ctiProvider = CtiProviderCreator.Create(phoneSystem);
                     }
 
+                    _availablePhoneSystems.Clear();
                     _availablePhoneSystems.Add(new BraraVikCti.PhoneSystem { Name = "Tapi Compliant" });
                     _availablePhoneSystems.Add(new BraraVikCti.PhoneSystem { Name = "Skype/Lync" });
 
@@ -468,7 +469,7 @@ namespace BraraVik.ViewModel
                             _availableLines.Add(l);
                         }
 
-                        _ctiProvider.IgnoreCallCallIdLength = Convert.ToInt32(IgnoreNumberLessThan);
+                        _ctiProvider.IgnoreCallCallIdLength = int.TryParse(IgnoreNumberLessThan, out int ignoreLength) ? ignoreLength : 0;
                         _ctiProvider.IgnoreCallCallIdStartsWith = IgnoreNumberStartsWith;
                         _ctiProvider.NewCallLog += _ctiProvider_NewCallLog;
                         _ctiProvider.NewCallTrace += _ctiProvider_NewCallTrace;
@@ -481,7 +482,7 @@ namespace BraraVik.ViewModel
                 }
                 else
                 {
-                    _ctiProvider.IgnoreCallCallIdLength = Convert.ToInt32(IgnoreNumberLessThan);
+                    _ctiProvider.IgnoreCallCallIdLength = int.TryParse(IgnoreNumberLessThan, out int ignoreLength) ? ignoreLength : 0;
                     _ctiProvider.IgnoreCallCallIdStartsWith = IgnoreNumberStartsWith;
                 }
             }
@@ -791,8 +792,8 @@ namespace BraraVik.ViewModel
             {
                 crmUrl += "/";
             }
-            UCIAppID = "YOUR-UCI-APP-ID";
-            string queryString = callerIdQuerystringName + "=" + _originalPhoneNumber + "&calledid="+ "5550100000" +"&appid=" + UCIAppID + extraQuery;
+            string uciAppId = "YOUR-UCI-APP-ID";
+            string queryString = callerIdQuerystringName + "=" + _originalPhoneNumber + "&calledid="+ "5550100000" +"&appid=" + uciAppId + extraQuery;
             crmUrl = crmUrl + "WebResources/pocall_/BraraVik.html?data=" + Uri.EscapeDataString(queryString);
 
             //Get current foreground window
