@@ -42,7 +42,7 @@ namespace BraraVik
         /// <summary>
         /// Passing this container to the NotifyIcon constructor registers the tray icon with it.
         /// </summary>
-        private System.ComponentModel.IContainer componentss;
+        private System.ComponentModel.IContainer components;
         /// <summary>
         /// Stays null until Window_Loaded reads it from the DataContext that MainWindow.xaml
         /// creates, so the handlers that use it rely on Loaded having already run.
@@ -52,7 +52,7 @@ namespace BraraVik
         public MainWindow()
         {
             InitializeComponent();
-            componentss = new Container();
+            components = new Container();
             this.contextMenu1 = new System.Windows.Forms.ContextMenu();
             this.exitMenuItem_tray = new System.Windows.Forms.MenuItem();
 
@@ -65,7 +65,7 @@ namespace BraraVik
             this.exitMenuItem_tray.Text = "E&xit PowerCTI";
             this.exitMenuItem_tray.Click += new System.EventHandler(this.exitMenuItem_tray_Click);
 
-            BraraVikNotifyIcon = new System.Windows.Forms.NotifyIcon(this.componentss);
+            BraraVikNotifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
             // Takes the icon Windows shows for the running executable, so the tray icon matches
             // the program file.
             System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
@@ -125,10 +125,10 @@ namespace BraraVik
             // so clicking btnSeven sends "7" and btnHash sends "#". A button whose panel has no
             // children sends nothing.
             Button button = (sender as Button);
-            StackPanel stacpanel = button.Content as StackPanel;
-            if (stacpanel.Children.Count > 0)
+            StackPanel stackPanel = button.Content as StackPanel;
+            if (stackPanel.Children.Count > 0)
             {
-                _mainViewModel.SetPhoneNumberDigit(((stacpanel.Children[0]) as TextBlock).Text);
+                _mainViewModel.SetPhoneNumberDigit(((stackPanel.Children[0]) as TextBlock).Text);
             }
         }
 
@@ -363,29 +363,29 @@ namespace BraraVik
             contextMenu.PlacementTarget = btn;
             contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
             contextMenu.IsOpen = true;
-            Uri urii = new Uri("pack://application:,,,/Images/Settings-Hover.png");
-            imgg.Source = new BitmapImage(urii);
+            Uri uri = new Uri("pack://application:,,,/Images/Settings-Hover.png");
+            imgSettings.Source = new BitmapImage(uri);
         }
 
         private void ContextMenu_Closed(object sender, RoutedEventArgs e)
         {
             // Restores the normal settings image once the menu closes.
-            Uri urii = new Uri("pack://application:,,,/Images/Settings.png");
-            imgg.Source = new BitmapImage(urii);
+            Uri uri = new Uri("pack://application:,,,/Images/Settings.png");
+            imgSettings.Source = new BitmapImage(uri);
         }
 
         private void btnSettings_MouseEnter(object sender, MouseEventArgs e)
         {
             // Shows the hover image while the pointer is over the settings button.
             Uri uri = new Uri("pack://application:,,,/Images/Settings-Hover.png");
-            imgg.Source = new BitmapImage(uri);
+            imgSettings.Source = new BitmapImage(uri);
         }
 
         private void btnSettings_MouseLeave(object sender, MouseEventArgs e)
         {
             // Restores the normal image when the pointer leaves.
             Uri uri = new Uri("pack://application:,,,/Images/Settings.png");
-            imgg.Source = new BitmapImage(uri);
+            imgSettings.Source = new BitmapImage(uri);
         }
 
         private void About_Click(object sender, RoutedEventArgs e)
