@@ -387,8 +387,8 @@ namespace BraraVik.ViewModel
 
         public void MakePhoneCall()
         {
-            Configuration ConfigurationManager = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            string DialNumber = ConfigurationManager.AppSettings.Settings["DialNumberForOutgoingCalls"].Value.ToString();
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            string DialNumber = config.AppSettings.Settings["DialNumberForOutgoingCalls"].Value.ToString();
             string number = _originalPhoneNumber;
             if (DialNumber != null)
             {
@@ -451,8 +451,8 @@ namespace BraraVik.ViewModel
             {
                 if (_ctiProvider == null)
                 {
-                    Configuration ConfigurationManager = ConfigHelper.GetConfig();
-                    string phoneSystem = ConfigHelper.GetValue("PhoneSystem", ConfigurationManager);
+                    Configuration config = ConfigHelper.GetConfig();
+                    string phoneSystem = ConfigHelper.GetValue("PhoneSystem", config);
                     if (phoneSystem != string.Empty)
                     {
                         _ctiProvider = CtiProviderCreator.Create(phoneSystem);
@@ -619,18 +619,18 @@ namespace BraraVik.ViewModel
         {
             try
             {
-                Configuration ConfigurationManager = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                CRMUrl = ConfigurationManager.AppSettings.Settings["CrmUrl"].Value;
-                CallerIDQueryName = ConfigurationManager.AppSettings.Settings["CallerIdQueryName"].Value;
-                DefaultFileLocation = ConfigurationManager.AppSettings.Settings["LogFilePath"].Value;
-                IgnoreNumberLessThan = ConfigurationManager.AppSettings.Settings["IgnoreCallNumberLengthLessThan"].Value;
-                IgnoreNumberStartsWith = ConfigurationManager.AppSettings.Settings["IgnoreCallNumberStartsWith"].Value;
-                LogVerbose = Convert.ToBoolean(ConfigurationManager.AppSettings.Settings["LogVerbose"].Value);
-                ExtraQuery = ConfigurationManager.AppSettings.Settings["ExtraQuery"].Value;
-                IgnoreNumberContaining = ConfigurationManager.AppSettings.Settings["IgnoreNumberContaining"].Value;
-                DialNumberForOutgoingCalls = ConfigurationManager.AppSettings.Settings["DialNumberForOutgoingCalls"].Value;
-                SingleInstance = Convert.ToBoolean(ConfigurationManager.AppSettings.Settings["SingleInstance"].Value);
-                PhoneSystem = ConfigurationManager.AppSettings.Settings["PhoneSystem"].Value;
+                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                CRMUrl = config.AppSettings.Settings["CrmUrl"].Value;
+                CallerIDQueryName = config.AppSettings.Settings["CallerIdQueryName"].Value;
+                DefaultFileLocation = config.AppSettings.Settings["LogFilePath"].Value;
+                IgnoreNumberLessThan = config.AppSettings.Settings["IgnoreCallNumberLengthLessThan"].Value;
+                IgnoreNumberStartsWith = config.AppSettings.Settings["IgnoreCallNumberStartsWith"].Value;
+                LogVerbose = Convert.ToBoolean(config.AppSettings.Settings["LogVerbose"].Value);
+                ExtraQuery = config.AppSettings.Settings["ExtraQuery"].Value;
+                IgnoreNumberContaining = config.AppSettings.Settings["IgnoreNumberContaining"].Value;
+                DialNumberForOutgoingCalls = config.AppSettings.Settings["DialNumberForOutgoingCalls"].Value;
+                SingleInstance = Convert.ToBoolean(config.AppSettings.Settings["SingleInstance"].Value);
+                PhoneSystem = config.AppSettings.Settings["PhoneSystem"].Value;
                 ChangeCallLogTabText();
                 return true;
             }
@@ -708,19 +708,19 @@ namespace BraraVik.ViewModel
         {
             try
             {
-                Configuration ConfigurationManager = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                ConfigurationManager.AppSettings.Settings["LogFilePath"].Value = DefaultFileLocation;
-                ConfigurationManager.AppSettings.Settings["IgnoreCallNumberLengthLessThan"].Value = IgnoreNumberLessThan;
-                ConfigurationManager.AppSettings.Settings["IgnoreCallNumberStartsWith"].Value = IgnoreNumberStartsWith;
-                ConfigurationManager.AppSettings.Settings["CallerIdQueryName"].Value = CallerIDQueryName;
-                ConfigurationManager.AppSettings.Settings["CrmUrl"].Value = CRMUrl;
-                ConfigurationManager.AppSettings.Settings["LogVerbose"].Value = LogVerbose.ToString();
-                ConfigurationManager.AppSettings.Settings["IgnoreNumberContaining"].Value = IgnoreNumberContaining;
-                ConfigurationManager.AppSettings.Settings["DialNumberForOutgoingCalls"].Value = DialNumberForOutgoingCalls;
-                ConfigurationManager.AppSettings.Settings["SingleInstance"].Value = SingleInstance.ToString();
-                ConfigurationManager.Save(ConfigurationSaveMode.Full);
+                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                config.AppSettings.Settings["LogFilePath"].Value = DefaultFileLocation;
+                config.AppSettings.Settings["IgnoreCallNumberLengthLessThan"].Value = IgnoreNumberLessThan;
+                config.AppSettings.Settings["IgnoreCallNumberStartsWith"].Value = IgnoreNumberStartsWith;
+                config.AppSettings.Settings["CallerIdQueryName"].Value = CallerIDQueryName;
+                config.AppSettings.Settings["CrmUrl"].Value = CRMUrl;
+                config.AppSettings.Settings["LogVerbose"].Value = LogVerbose.ToString();
+                config.AppSettings.Settings["IgnoreNumberContaining"].Value = IgnoreNumberContaining;
+                config.AppSettings.Settings["DialNumberForOutgoingCalls"].Value = DialNumberForOutgoingCalls;
+                config.AppSettings.Settings["SingleInstance"].Value = SingleInstance.ToString();
+                config.Save(ConfigurationSaveMode.Full);
                 ChangeCallLogTabText();
-                System.Configuration.ConfigurationManager.RefreshSection("appSettings");
+                ConfigurationManager.RefreshSection("appSettings");
                 LoadSettings();
                 Initialize();
                 return true;
