@@ -415,8 +415,7 @@ namespace BraraVik
             // Typing into the number box lights up the matching keypad button with MouseOverStyle
             // until KeyUp restores it. Top-row and numpad digits both map to a button, and
             // Key.Multiply is the numpad star. No key lights btnHash.
-            var key = e.Key;
-            switch (key)
+            switch (e.Key)
             {
                 case Key.D1:
                 case Key.NumPad1:
@@ -476,11 +475,10 @@ namespace BraraVik
 
         private void txtCallNumber_KeyUp(object sender, KeyEventArgs e)
         {
-            var key = e.Key;
             // Each restored style must match the style MainWindow.xaml gives that button
             // (digitButton or one of its border variants), so a style change in the XAML needs the
             // same change here.
-            switch (key)
+            switch (e.Key)
             {
                 case Key.D1:
                 case Key.NumPad1:

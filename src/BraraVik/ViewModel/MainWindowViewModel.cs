@@ -182,7 +182,7 @@ namespace BraraVik.ViewModel
                     ClearLogEnteries = false;
                 }
                 else
-                    _callTrace = _callTrace += value;
+                    _callTrace += value;
                 NotifyPropertyChanged("CallTrace");
 
             }
@@ -410,8 +410,6 @@ namespace BraraVik.ViewModel
         {
             try
             {
-                System.Configuration.Configuration ConfigurationManager = ConfigHelper.GetConfig();
-
                 _braraVikSvc = new BraraVikService();
                 BraraVikService.CtiProvider = _ctiProvider;
                 _braraVikSvc.Uri = "http://localhost:" + FreeTcpPort();
@@ -497,7 +495,7 @@ namespace BraraVik.ViewModel
         private void _ctiProvider_NewCallLog(object sender, NewCallLogEventArgs e)
         {
             var callLog = e.CallLog;
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 _callLogList.Add(new CallLog
                 {
@@ -507,7 +505,7 @@ namespace BraraVik.ViewModel
                     TimeStamp = callLog.TimeStamp,
                     Type = callLog.Type.ToString()
                 });
-            }));
+            });
 
             if (callLog.Type == BraraVikCti.CallType.Incoming)
             {
@@ -775,8 +773,7 @@ namespace BraraVik.ViewModel
 
         public void OpenUriTest()
         {
-            string crmUrl = CRMUrl;
-            crmUrl = "https://crm-test.example/";
+            string crmUrl = "https://crm-test.example/";
             string callerIdQuerystringName = CallerIDQueryName.Trim();
             string extraQuery = ExtraQuery;
 
